@@ -156,7 +156,7 @@ namespace AsyncSave
             // On a plugin unload, the quit handler is detached and this id's patches are removed;
             // _harmony is null if Awake never reached patching.
             Application.quitting -= OnQuitting;
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(_harmony.Id);
         }
     }
 }

@@ -93,7 +93,7 @@ namespace AsyncSave.Patches
             if (timedOut)
                 Log.Error($"AsyncSave: the async final save did not finish within {TimeoutSeconds:0} s. " +
                     "Letting shutdown continue; its own save will redo it in one pass.");
-            else if (Settings.Logging.Value != LoggingLevel.Off)
+            else if (Settings.Logging.Value != LogLevel.Off)
                 Log.Info($"AsyncSave: async final save landed after {_clock.Elapsed.TotalSeconds:0.0} s; " +
                     "continuing shutdown.");
             Release();
@@ -136,7 +136,7 @@ namespace AsyncSave.Patches
             bool joined = SaveInFlight();
             if (!joined) ZNet.instance.Save(false, false, false);
 
-            if (Settings.Logging.Value != LoggingLevel.Off)
+            if (Settings.Logging.Value != LogLevel.Off)
                 Log.Info($"AsyncSave: holding {(kind == Held.Quit ? "quit" : "logout")} for the async " +
                     "final save" + (joined ? ", joining the save already in progress." : "."));
 

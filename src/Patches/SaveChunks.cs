@@ -120,7 +120,8 @@ namespace AsyncSave.Patches
                     break;
                 }
 
-                int kept = CountKept(entries, removes, anyRemoves, range, overflow, ofStart, ofEnd);
+                int kept = range.Override != null ? range.OverrideCount
+                    : CountKept(entries, removes, anyRemoves, range, overflow, ofStart, ofEnd);
                 ok = WriteChunk(path + filename, fileSource, entries, removes, anyRemoves,
                     buffer, range, overflow, ofStart, ofEnd, kept, out long written);
 
@@ -137,7 +138,7 @@ namespace AsyncSave.Patches
             LastChunkCount = count;
             LastWasSnapshot = true;
 
-            if (Settings.Logging.Value >= LoggingLevel.Verbose)
+            if (Settings.Logging.Value >= LogLevel.Detailed)
             {
                 Log.Info($"AsyncSave wrote {total} ZDOs into {count} chunk file(s) " +
                     $"({zdoBytes} bytes, {removes.Count} skipped).");
@@ -173,6 +174,14 @@ namespace AsyncSave.Patches
             zpkg.Write((short)WorldVersion.Current);
             zpkg.Write(kept);
             BinaryWriter bw = zpkg.m_writer;
+
+            // A chunk whose list a PrepareSave hook changed holds that list's bytes instead.
+            if (range.Override != null)
+            {
+                bw.Write(range.Override);
+                written = range.Override.Length;
+                return save.Finish();
+            }
 
             RunWriter run = new RunWriter(bw, buffer);
 

@@ -278,7 +278,7 @@ namespace AsyncSave.Patches
                 Utils.IncrementOrSet(playerStats[0].m_knownWorlds, worldName, deltaTimeSec);
                 Utils.IncrementOrSet(playerStats[difficultyIndex].m_knownWorlds, worldName, deltaTimeSec);
 
-                for (int i = 0; i < 53; ++i)
+                for (int i = 0; i < ProfileFormat.GlobalKeyCount; ++i)
                 {
                     string stringValue;
                     string globalKey = ZoneSystem.instance.GetGlobalKey((GlobalKeys)i, out stringValue)

@@ -112,7 +112,7 @@ namespace AsyncSave.Patches
 
             var level = Settings.Logging.Value;
 
-            if (level == LogLevel.None) { return; }
+            if (level == LogLevel.Off) { return; }
 
             var ms = (Stopwatch.GetTimestamp() - __state.Start) * 1000f / Stopwatch.Frequency;
 

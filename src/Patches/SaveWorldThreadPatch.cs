@@ -64,7 +64,7 @@ namespace AsyncSave.Patches
         private static void LogWrite(WriteTiming state)
         {
             var level = Settings.Logging.Value;
-            if (level == LogLevel.None) { return; }
+            if (level == LogLevel.Off) { return; }
 
             var k = 1000f / Stopwatch.Frequency;
             var body = (Stopwatch.GetTimestamp() - state.BodyStart) * k;
@@ -80,7 +80,7 @@ namespace AsyncSave.Patches
 
             var where = DescribeSource(ZNet.m_world);
 
-            if ((level >= LogLevel.Standard))
+            if ((level >= LogLevel.Detailed))
             {
                 Log.Info($"AsyncSave world write: {body:0} ms - {how}, to {where} " +
                           $"(vanilla backup check {backup:0} ms, {(backed ? "backup written" : "no backup written")}; " +

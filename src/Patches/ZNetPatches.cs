@@ -75,7 +75,7 @@ namespace AsyncSave.Patches
             var poolTime = timer.ElapsedMilliseconds;
             var compiled = CompileHotPaths(out var failed);
 
-            if (Settings.Logging.Value >= LogLevel.Standard)
+            if (Settings.Logging.Value >= LogLevel.Detailed)
             {
                 Log.Info($"AsyncSave: pre-warmed the snapshot for {zdoCount} ZDOs and " +
                          $"{zs.m_locationInstances.Count} locations in {timer.ElapsedMilliseconds} ms " +
@@ -132,86 +132,6 @@ namespace AsyncSave.Patches
                 }
                 catch { failed++; }
             }
-        }
-    }
-
-    /// <summary>
-    /// Writes the zone data from the captured zone snapshot when one is ready, in the same
-    /// format vanilla's ZoneSystem.Save writes; otherwise the vanilla body runs.
-    /// </summary>
-    // Prefix: false = the snapshot was written, skip the vanilla body.
-    [HarmonyPatch(typeof(ZoneSystem), nameof(ZoneSystem.Save))]
-    internal static class ZoneSavePatch
-    {
-        // Global keys from this value on are written to the save.
-        private const GlobalKeys FirstSavedGlobalKey = (GlobalKeys)41;
-
-        private static bool Prefix(ZoneSystem __instance, System.IO.BinaryWriter binaryWriter)
-        {
-            if (!ZoneSnapshot.Ready)
-            {
-                // No snapshot: the vanilla body writes from PrepareSave's clones. If those are
-                // missing too, say so.
-                if (__instance.m_tempGeneratedZonesSaveClone == null)
-                {
-                    Log.Error("AsyncSave: ZoneSystem.Save reached with neither an AsyncSave capture " +
-                              "nor vanilla's PrepareSave clones. World zone data will not be saved.");
-                }
-                return true;
-            }
-
-            var zpackage = new ZPackage();
-            var zones = ZoneSnapshot.Zones;
-            var zoneCount = ZoneSnapshot.ZoneCount;
-            zpackage.Write(zoneCount);
-            for (var i = 0; i < zoneCount; i++)
-            {
-                zpackage.Write(zones[i]);
-            }
-            zpackage.Write(__instance.m_locationVersion);
-
-            // Only the global keys that belong in the save are written.
-            var globalKeys = ZoneSnapshot.GlobalKeys;
-            var globalKeyCount = ZoneSnapshot.GlobalKeyCount;
-            var filteredKeys = ZoneSnapshot.FilteredKeys;
-            var written = 0;
-            for (var i = 0; i < globalKeyCount; i++)
-            {
-                var key = globalKeys[i];
-                ZoneSystem.GetKeyValue(key, out _, out GlobalKeys keyType);
-                if (keyType >= FirstSavedGlobalKey)
-                {
-                    filteredKeys[written] = key;
-                    written++;
-                }
-            }
-
-            zpackage.Write(written);
-            for (var i = 0; i < written; i++)
-            {
-                zpackage.Write(filteredKeys[i]);
-            }
-
-            zpackage.Write(ZoneSnapshot.LocationsGenerated);
-
-            var locations = ZoneSnapshot.Locations;
-            var locationCount = ZoneSnapshot.LocationCount;
-            zpackage.Write(locationCount);
-            for (var i = 0; i < locationCount; i++)
-            {
-                zpackage.Write(locations[i].m_location.m_prefabName.GetStableHashCode());
-                zpackage.Write(locations[i].m_position.x);
-                zpackage.Write(locations[i].m_position.y);
-                zpackage.Write(locations[i].m_position.z);
-                zpackage.Write(locations[i].m_placed);
-            }
-
-            var zpackageCompressed = zpackage.GetCompressed();
-            binaryWriter.Write(zpackageCompressed.Length);  // size of the compressed data
-            binaryWriter.Write(zpackageCompressed);
-
-            ZoneSnapshot.Ready = false;
-            return false;
         }
     }
 }

@@ -7,17 +7,6 @@ using AsyncSave.Util;
 namespace AsyncSave.Profile;
 
 /// <summary>
-/// Stage of an async character save.
-/// </summary>
-internal enum ProfileSaveStage
-{
-    Idle,
-    ReadyToBuild,   // captured; the package is built on the next Pump
-    Writing,
-    Done,           // write finished or was dropped; Pump finishes it
-}
-
-/// <summary>
 /// Drives an async character save: builds the package from Update and queues its write.
 /// </summary>
 internal static class ProfileSave
@@ -127,7 +116,7 @@ internal static class ProfileSave
         SaveIo.Drain();
         Reset();
 
-        if (!gaveUp && Settings.Logging.Value != Settings.LogLevel.Off)
+        if (!gaveUp && Settings.Logging.Value != LogLevel.Off)
             Log.Info($"AsyncSave: landed the in-flight character save in {sw.ElapsedMilliseconds} ms " +
                      $"over {rounds + 1} round(s) before shutdown.");
     }

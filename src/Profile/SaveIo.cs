@@ -86,7 +86,7 @@ internal static class SaveIo
             Thread.Sleep(1);
         }
 
-        if (Settings.Logging.Value >= Settings.LogLevel.Debug)
+        if (Settings.Logging.Value >= LogLevel.Debug)
             Log.Info($"AsyncSave: drained the character save worker in {sw.ElapsedMilliseconds} ms.");
         return true;
     }

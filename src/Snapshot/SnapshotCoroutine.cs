@@ -623,7 +623,7 @@ namespace AsyncSave.Snapshot
                          + $"chunk(s) of {SnapshotState.TotalChunkFiles} in {totalStopwatch.ElapsedMilliseconds} ms "
                          + $"over {slice.Blocks} frames (worst block: {slice.WorstBlockMs:0.00} ms).");
             }
-            else if (log >= LogLevel.Verbose)
+            else if (log >= LogLevel.Detailed)
             {
                 Log.Info($"AsyncSave snapshot: serialized={serialized} reconciled={reconciledMutations} "
                          + $"adds={appendedAdds} removes={SnapshotState.PendingRemoves.Count} kept={kept} "
