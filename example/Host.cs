@@ -57,6 +57,7 @@ public sealed class Host
         host.Main = new GameObject("_GameMain");
         host.Main.AddComponent<ZNet>();
         var zs = host.Main.AddComponent<ZoneSystem>();
+        zs.m_locations.Add(new ZoneSystem.ZoneLocation { m_prefabName = "StartTemple" });
         zs.m_globalKeys.Add("deathpenalty casual");
         zs.m_globalKeys.Add("difficulty 2");
         host.Main.AddComponent<RandEventSystem>();
