@@ -40,6 +40,7 @@ public sealed class Host
     public bool WorldLoaded;
     private readonly System.Random m_random = new System.Random(1234);
     private bool m_characterPending;
+    private DateTime m_characterBefore;
     private ZDOID m_lastPortal = ZDOID.None;
 
     /// <summary>Starts the game on a data folder: BepInEx and its plug-ins first, then the game's
@@ -71,7 +72,6 @@ public sealed class Host
         host.Main.AddComponent<Menu>();
         host.Main.AddComponent<MessageHud>();
         host.Main.AddComponent<Player>();
-        PlayerProfile.SavingFinished += host.OnCharacterSaved;
 
         host.WorldLoaded = ZNet.instance.LoadWorld();
         host.LoadedObjects = ZDOMan.instance.m_objectsByID.Count;
@@ -82,15 +82,15 @@ public sealed class Host
         return host;
     }
 
-    private void OnCharacterSaved() => m_characterPending = false;
+    private static DateTime LastWrite(string path) => File.Exists(path) ? File.GetLastWriteTimeUtc(path) : DateTime.MinValue;
 
     public bool InWorld => Game.instance != null && ZDOMan.instance != null;
 
-    /// <summary>A world write not yet landed, or a character save not yet finished.</summary>
+    /// <summary>A world write not yet landed, or a character save whose file is not yet written.</summary>
     public bool Saving =>
         (ZNet.instance != null && ZNet.instance.m_saveThread != null && ZNet.instance.m_saveThread.IsAlive) ||
         (ZDOMan.instance != null && ZDOMan.instance.m_currentSaveState != ZDOMan.SaveState.None) ||
-        m_characterPending;
+        (m_characterPending && Game.instance != null && LastWrite(Game.instance.m_playerProfile.GetPath()) == m_characterBefore);
 
     /// <summary>When set, a frame lasts at least FrameSeconds of real time, as at 60 fps, so the
     /// save thread and the character writer get the time they would have between frames.</summary>
@@ -203,6 +203,7 @@ public sealed class Host
     public void Character()
     {
         m_characterPending = true;
+        m_characterBefore = LastWrite(Game.instance.m_playerProfile.GetPath());
         Game.instance.SavePlayerProfile(false);
     }
 
@@ -242,7 +243,6 @@ public sealed class Host
             Frame();
             frames++;
         }
-        PlayerProfile.SavingFinished -= OnCharacterSaved;
         return frames;
     }
 

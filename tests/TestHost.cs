@@ -45,11 +45,12 @@ internal sealed class TestHost : IDisposable
         Host = Host.Start(Folder);
     }
 
-    /// <summary>Ends the process without the game's own shutdown: no save is made.</summary>
+    /// <summary>Ends the process without a save: the network stops, the objects go.</summary>
     public void Kill()
     {
         if (Application.hasQuit) return;
         if (Host.Plugin) Host.Wait();
+        if (ZNet.instance != null) ZNet.instance.StopAll();
         UnityEngine.Object.Destroy(Host.Main);
         UnityEngine.Object.Destroy(Host.Plugin.gameObject);
         Host.Frames(1);

@@ -1,0 +1,152 @@
+/*
+ * World saves while a Harmony patch of another owner sits on ZDOMan.PrepareSave: the hook's
+ * changes reach the files, and a hook that throws, skips the original or moves the chunk partition
+ * stops or hands back the save as the game's own save would be.
+ */
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using HarmonyLib;
+using UnityEngine;
+using Xunit;
+
+public class HookTests
+{
+    private const string Owner = "test.other-mod";
+    private static Action s_hook;
+
+    /// <summary>Runs the armed hook once.</summary>
+    private static bool Prefix()
+    {
+        var hook = s_hook;
+        s_hook = null;
+        if (hook == null) return true;
+        try { hook(); }
+        catch (SkipOriginal) { return false; }
+        return true;
+    }
+
+    private sealed class SkipOriginal : Exception
+    {
+    }
+
+    private static void WithHook(Action test)
+    {
+        var harmony = new Harmony(Owner);
+        try
+        {
+            harmony.Patch(AccessTools.Method(typeof(ZDOMan), nameof(ZDOMan.PrepareSave)),
+                prefix: new HarmonyMethod(typeof(HookTests), nameof(Prefix)));
+            test();
+        }
+        finally
+        {
+            s_hook = null;
+            harmony.UnpatchAll(Owner);
+        }
+    }
+
+    private static Action s_postfix;
+
+    private static void Postfix()
+    {
+        var postfix = s_postfix;
+        s_postfix = null;
+        postfix?.Invoke();
+    }
+
+    [Fact]
+    public void AHooksChangesToThePublishedSave_ReachTheFiles_AndEveryOtherObjectKeepsItsData()
+    {
+        using var t = new TestHost();
+        var harmony = new Harmony(Owner);
+        try
+        {
+            harmony.Patch(AccessTools.Method(typeof(ZDOMan), nameof(ZDOMan.PrepareSave)),
+                postfix: new HarmonyMethod(typeof(HookTests), nameof(Postfix)));
+            t.Host.Spawn(600);
+            var objects = ZDOMan.instance.m_objectsByID.Values.Where(z => !Game.instance.PortalPrefabHash.Contains(z.m_prefab)).ToList();
+            var changed = objects[0].m_uid;
+            var dropped = objects[1].m_uid;
+            ZDOMan.instance.GetZDO(changed).Set(Host.KeyLevel, 3);
+            s_postfix = () =>
+            {
+                var ints = ZDOExtraData.s_saveInts[changed].Clone();
+                ints[Host.KeyLevel] = 77;
+                ZDOExtraData.s_saveInts[changed] = ints;
+                foreach (var chunk in ZDOMan.instance.m_saveData.m_objectsByChunk) chunk.Item2.RemoveAll(z => z.m_uid == dropped);
+            };
+            t.Host.Autosave();
+            t.Host.Wait();
+            Assert.Null(s_postfix);
+            var expected = TestHost.Objects();
+            t.Restart();
+
+            var loaded = TestHost.Objects();
+            Assert.False(loaded.ContainsKey(dropped));
+            Assert.Equal(77, ZDOExtraData.s_ints[changed][Host.KeyLevel]);
+            expected.Remove(dropped);
+            expected.Remove(changed);
+            loaded.Remove(changed);
+            TestHost.AssertSameWorld(expected, loaded);
+        }
+        finally
+        {
+            s_postfix = null;
+            harmony.UnpatchAll(Owner);
+        }
+    }
+
+    [Fact]
+    public void AHookThatThrowsStopsTheSave_APrefixThatSkipsHandsItToTheGame_AndSoDoesAMovedPartition()
+    {
+        WithHook(() =>
+        {
+            // Throws: the save stops, as the game's own would; the next one writes everything.
+            using (var t = new TestHost())
+            {
+                t.Host.Spawn(500);
+                s_hook = () => throw new InvalidOperationException("test: the hook failed");
+                t.Host.Autosave();
+                t.Host.Wait();
+                Assert.Contains("another mod stopped this world save from its ZDOMan.PrepareSave hook", t.Log);
+                Assert.False(File.Exists(Path.Combine(t.WorldFolder, ChunkSaveMapping.MappingFile)));
+                t.Host.Autosave();
+                t.Host.Wait();
+                var expected = TestHost.Objects();
+                t.Restart();
+                TestHost.AssertSameWorld(expected, TestHost.Objects());
+            }
+
+            // Skips the original: the game's PrepareSave takes the save over.
+            using (var t = new TestHost())
+            {
+                t.Host.Spawn(500);
+                s_hook = () => throw new SkipOriginal();
+                t.Host.Autosave();
+                t.Host.Wait();
+                Assert.Contains("another mod's prefix skipped ZDOMan.PrepareSave", t.Log);
+                Assert.Contains("vanilla path (no snapshot)", t.Log);
+                var expected = TestHost.Objects();
+                t.Restart();
+                TestHost.AssertSameWorld(expected, TestHost.Objects());
+            }
+
+            // Creates an object that changes how the world divides into chunks: handed back too.
+            using (var t = new TestHost())
+            {
+                Vector3 Cell(int cx, int cy) => new Vector3((cx * 8 - 252) * 64f, 0f, (cy * 8 - 252) * 64f);
+                foreach (var cell in new[] { (40, 40), (42, 40), (40, 42) }) ZDOMan.instance.CreateNewZDO(Cell(cell.Item1, cell.Item2), 5);
+                s_hook = () => ZDOMan.instance.CreateNewZDO(Cell(42, 42), 5);
+                t.Host.Autosave();
+                t.Host.Wait();
+                Assert.Contains("change how the world is divided into save chunks", t.Log);
+                Assert.Equal(4, ZDOMan.instance.m_objectsByID.Count);
+                var expected = TestHost.Objects();
+                t.Restart();
+                TestHost.AssertSameWorld(expected, TestHost.Objects());
+            }
+        });
+    }
+}
