@@ -68,8 +68,6 @@ namespace UnityEngine
             return c;
         }
 
-        public T GetComponent<T>() where T : Component => m_components.Find(c => c is T) as T;
-
         public void SetActive(bool value) => activeSelf = value;
     }
 
@@ -84,11 +82,6 @@ namespace UnityEngine
         public Vector3 position;
     }
 
-    public class Behaviour : Component
-    {
-        public bool enabled = true;
-    }
-
     public sealed class Coroutine
     {
         internal IEnumerator m_routine;
@@ -97,7 +90,7 @@ namespace UnityEngine
         internal bool m_done;
     }
 
-    public class MonoBehaviour : Behaviour
+    public class MonoBehaviour : Component
     {
         internal static readonly List<MonoBehaviour> s_live = new List<MonoBehaviour>();
 
@@ -133,7 +126,7 @@ namespace UnityEngine
             Time.realtimeSinceStartup = (float)s_clock.Elapsed.TotalSeconds;
             foreach (var mb in MonoBehaviour.s_live.ToArray())
             {
-                if (mb && mb.enabled && mb.gameObject.activeSelf) SendMessage(mb, "Update");
+                if (mb && mb.gameObject.activeSelf) SendMessage(mb, "Update");
             }
             foreach (var co in s_coroutines.ToArray())
             {
@@ -232,7 +225,5 @@ namespace UnityEngine
         public float x, y, z, w;
 
         public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-
-        public static readonly Quaternion identity = new Quaternion(0f, 0f, 0f, 1f);
     }
 }

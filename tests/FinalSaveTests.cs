@@ -11,12 +11,6 @@ using Xunit;
 
 public class FinalSaveTests
 {
-    private static void SlowSnapshots()
-    {
-        Settings.AdaptiveBudget.Value = false;
-        Settings.SliceBudgetMs.Value = 1;
-    }
-
     /// <summary>Frames until the game has left the world, with edits and removals before each.</summary>
     private static Dictionary<ZDOID, string> RunHeld(TestHost t)
     {
@@ -39,7 +33,7 @@ public class FinalSaveTests
     {
         using var t = new TestHost();
         Settings.AsyncFinalSave.Value = true;
-        SlowSnapshots();
+        TestHost.SlowSnapshots();
         t.Host.Spawn(4000);
         t.Host.Explore(300);
         t.Host.Frames(1);
@@ -70,7 +64,7 @@ public class FinalSaveTests
     public void Shutdown_SettlesTheCharacterSave_AndStopAllFinishesTheSnapshotSynchronously()
     {
         using var t = new TestHost();
-        SlowSnapshots();
+        TestHost.SlowSnapshots();
         t.Host.Spawn(3000);
         t.Host.Autosave();
         t.Host.Frame();
@@ -93,6 +87,8 @@ public class FinalSaveTests
         t.Host.Character();
         Assert.True(ProfileSave.Active);
         t.Host.Quit();
+        // A process exit leaves the patches in place.
+        Assert.NotNull(HarmonyLib.Harmony.GetPatchInfo(HarmonyLib.AccessTools.Method(typeof(ZNet), nameof(ZNet.SaveWorld))));
         Assert.Contains("AsyncSave: landed the in-flight character save", t.Log);
         Assert.Contains("(sync path: vanilla PrepareSave + save thread Join)", t.Log);
         t.Restart();
@@ -106,7 +102,7 @@ public class FinalSaveTests
     {
         using var t = new TestHost();
         Settings.AsyncFinalSave.Value = true;
-        SlowSnapshots();
+        TestHost.SlowSnapshots();
         t.Host.Spawn(3000);
         Game.instance.Logout();
         Menu.instance.QuitGame();
@@ -138,7 +134,7 @@ public class FinalSaveTests
     {
         using var t = new TestHost();
         Settings.AsyncFinalSave.Value = true;
-        SlowSnapshots();
+        TestHost.SlowSnapshots();
         t.Host.Spawn(3000);
         t.Host.Autosave();
         Assert.True(SnapshotState.InProgress);

@@ -69,6 +69,13 @@ internal sealed class TestHost : IDisposable
         try { Directory.Delete(Folder, true); } catch (IOException) { }
     }
 
+    /// <summary>A slow, fixed budget, so a snapshot of a few thousand objects spans many frames.</summary>
+    public static void SlowSnapshots()
+    {
+        AsyncSave.Config.Settings.AdaptiveBudget.Value = false;
+        AsyncSave.Config.Settings.SliceBudgetMs.Value = 1;
+    }
+
     public string WorldFolder => Path.Combine(Folder, "worlds", Host.WorldName);
 
     /// <summary>Every object as its saved record, by id.</summary>

@@ -16,20 +16,13 @@ using Xunit;
 
 public class WorldSaveTests
 {
-    /// <summary>A slow, fixed budget, so a snapshot of a few thousand objects spans many frames.</summary>
-    private static void SlowSnapshots()
-    {
-        Settings.AdaptiveBudget.Value = false;
-        Settings.SliceBudgetMs.Value = 1;
-    }
-
     [Theory]
     [InlineData(nameof(ReconcileMode.Dirty))]
     [InlineData(nameof(ReconcileMode.FullScan))]
     public void Autosave_WritesTheWorldAsItStoodWhenTheSnapshotFinished(string reconcile)
     {
         using var t = new TestHost();
-        SlowSnapshots();
+        TestHost.SlowSnapshots();
         Settings.DeltaReconciliation.Value = Enum.Parse<ReconcileMode>(reconcile);
         Settings.Logging.Value = LogLevel.Detailed;
         t.Host.Spawn(6000);
@@ -66,7 +59,7 @@ public class WorldSaveTests
     public void Autosave_WhileThePreviousWriteRuns_IsSkippedAndRetriedAMinuteLater()
     {
         using var t = new TestHost();
-        SlowSnapshots();
+        TestHost.SlowSnapshots();
         t.Host.Spawn(3000);
         t.Host.Autosave();
         Assert.True(ZNet.instance.m_saveThread.IsAlive);
@@ -173,6 +166,22 @@ public class WorldSaveTests
     }
 
     // ---- the rules the world save rests on ----
+
+    [Fact]
+    public void AChunkEmptiedByRemovals_IsWrittenEmpty()
+    {
+        using var t = new TestHost();
+        t.Host.Spawn(300);
+        var lone = ZDOMan.instance.CreateNewZDO(new Vector3(9000f, 0f, 9000f), 5);
+        t.Host.Autosave();
+        t.Host.Wait();
+        ZDOMan.instance.DestroyZDO(lone);
+        t.Host.Autosave();
+        t.Host.Wait();
+        var expected = TestHost.Objects();
+        t.Restart();
+        TestHost.AssertSameWorld(expected, TestHost.Objects());
+    }
 
     private static Vector3 CellCenter(int cx, int cy) => new Vector3((cx * 8 - 252) * 64f, 0f, (cy * 8 - 252) * 64f);
 

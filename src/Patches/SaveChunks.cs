@@ -133,6 +133,19 @@ namespace AsyncSave.Patches
                 if (!ok) break;
             }
 
+            // The empty path: a dirty chunk the mapping holds that this snapshot has no objects
+            // for is written empty, so what was destroyed there does not load back.
+            foreach (ZoneSystem.ChunkIndex chunk in zdoMan.m_dirtyChunks[(int)ZDOMan.SaveState.None])
+            {
+                var info = mapping.Get(chunk);
+                if (!ok || info == null || SnapshotState.SelectedSlot.ContainsKey(chunk)) continue;
+                SaveFileHelper.SaveWrite empty = SaveFileHelper.CreateZPackageForWriting(path + info.m_filename, fileSource);
+                empty.Pkg.Write((short)WorldVersion.Current);
+                empty.Pkg.Write(0);
+                info.m_numZDOs = 0;
+                ok = empty.Finish();
+            }
+
             LastKeptCount = total;
             LastZdoBytes = zdoBytes;
             LastChunkCount = count;

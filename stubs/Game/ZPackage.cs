@@ -63,8 +63,6 @@ public class ZPackage
         }
     }
 
-    public int Size() => (int)m_stream.Length;
-
     public void Write(int data) => m_writer.Write(data);
     public void Write(short data) => m_writer.Write(data);
     public void Write(uint data) => m_writer.Write(data);

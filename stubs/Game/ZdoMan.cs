@@ -309,15 +309,31 @@ public class ChunkSaveMapping
         return copy;
     }
 
+    /// <summary>A new chunk replaces the mapped chunks of other sizes it overlaps, so each
+    /// object is loaded from one file.</summary>
     public void CreateOrUpdate(ChunkIndex chunk)
     {
         if (Chunks.ContainsKey(chunk)) return;
+        if (chunk != ChunkPortal)
+        {
+            foreach (var other in new List<ChunkIndex>(Chunks.Keys))
+            {
+                if (other != ChunkPortal && Overlaps(other, chunk)) Chunks.Remove(other);
+            }
+        }
         Chunks[chunk] = new ChunkInfo
         {
             m_filename = chunk == ChunkPortal
                 ? "portals.chunk"
                 : $"chunk_{chunk.m_chunkSize}_{chunk.Chunk & 0xFF}_{chunk.Chunk >> 8}.chunk",
         };
+    }
+
+    private static bool Overlaps(ChunkIndex a, ChunkIndex b)
+    {
+        uint ax = a.Chunk & 0xFF, ay = a.Chunk >> 8, aSpan = 1u << a.m_chunkSize;
+        uint bx = b.Chunk & 0xFF, by = b.Chunk >> 8, bSpan = 1u << b.m_chunkSize;
+        return ax < bx + bSpan && bx < ax + aSpan && ay < by + bSpan && by < ay + aSpan;
     }
 
     public string GetChunkFilename(ChunkIndex chunk) => Get(chunk)?.m_filename;

@@ -74,7 +74,6 @@ public class ZoneSystem : MonoBehaviour
         public override int GetHashCode() => (int)(Chunk * 4 + m_chunkSize);
         public static bool operator ==(ChunkIndex a, ChunkIndex b) => a.Equals(b);
         public static bool operator !=(ChunkIndex a, ChunkIndex b) => !a.Equals(b);
-        public override string ToString() => $"chunk {Chunk & 0xFF},{Chunk >> 8} size {m_chunkSize}";
     }
 
     /// <summary>The chunk of the portal objects; no grid chunk has it.</summary>
