@@ -36,6 +36,9 @@ public class WorldSaveTests
         {
             if (SnapshotState.EntryCount > 0 && SnapshotState.EntryCount < 4000)
             {
+                var captured = ZDOMan.instance.m_objectsByID.Values.Where(z => SnapshotState.Visited.TryGetIndex(z.m_uid, out _)).Take(2).ToArray();
+                captured[0].Set(Host.KeyName, "edited after its capture, and longer than before");
+                ZDOMan.instance.DestroyZDO(captured[1]);
                 t.Host.Edit(5);
                 t.Host.Spawn(3);
                 t.Host.Destroy(3);
