@@ -98,8 +98,8 @@ public class ZDOMan
         var zdo = GetZDO(uid);
         if (zdo == null) return;
         m_objectsByID.Remove(uid);
-        if (m_portalObjects.TryGetValue(zdo.m_prefab, out var portals) && portals.Remove(zdo)) { }
-        else m_objectsBySector[zdo.GetSectorIndex().Sector]?.Remove(zdo);
+        if (!(m_portalObjects.TryGetValue(zdo.m_prefab, out var portals) && portals.Remove(zdo)))
+            m_objectsBySector[zdo.GetSectorIndex().Sector]?.Remove(zdo);
         ZDOExtraData.Release(uid);
         m_deadZDOs[uid] = ZNet.instance.GetTime().Ticks;
         MarkDirty(zdo);
