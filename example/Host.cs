@@ -207,11 +207,11 @@ public sealed class Host
         Game.instance.SavePlayerProfile(false);
     }
 
-    /// <summary>Runs frames until no save is in flight; returns how many it took.</summary>
-    public int Wait()
+    /// <summary>Runs frames until done (or the application has quit); returns how many it took.</summary>
+    private int FramesUntil(Func<bool> done)
     {
         int frames = 0;
-        while (Saving && frames < MaxFrames && !Application.hasQuit)
+        while (!done() && !Application.hasQuit && frames < MaxFrames)
         {
             Frame();
             frames++;
@@ -219,17 +219,14 @@ public sealed class Host
         return frames;
     }
 
+    /// <summary>Runs frames until no save is in flight; returns how many it took.</summary>
+    public int Wait() => FramesUntil(() => !Saving);
+
     /// <summary>The menu's Logout: frames run until the game has left the world.</summary>
     public int Logout()
     {
         Game.instance.Logout();
-        int frames = 0;
-        while (Game.instance != null && frames < MaxFrames)
-        {
-            Frame();
-            frames++;
-        }
-        return frames;
+        return FramesUntil(() => Game.instance == null);
     }
 
     /// <summary>The menu's Quit: frames run until the application has quit.</summary>
@@ -237,13 +234,7 @@ public sealed class Host
     {
         if (Menu.instance != null) Menu.instance.QuitGame();
         else Application.Quit();
-        int frames = 0;
-        while (!Application.hasQuit && frames < MaxFrames)
-        {
-            Frame();
-            frames++;
-        }
-        return frames;
+        return FramesUntil(() => false);
     }
 
     public string Status()

@@ -139,11 +139,9 @@ namespace AsyncSave.Patches
             {
                 var info = mapping.Get(chunk);
                 if (!ok || info == null || SnapshotState.SelectedSlot.ContainsKey(chunk)) continue;
-                SaveFileHelper.SaveWrite empty = SaveFileHelper.CreateZPackageForWriting(path + info.m_filename, fileSource);
-                empty.Pkg.Write((short)WorldVersion.Current);
-                empty.Pkg.Write(0);
                 info.m_numZDOs = 0;
-                ok = empty.Finish();
+                ok = WriteChunk(path + info.m_filename, fileSource, entries, removes, anyRemoves,
+                    buffer, default, overflow, 0, 0, 0, out _);
             }
 
             LastKeptCount = total;
