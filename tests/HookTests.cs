@@ -67,19 +67,25 @@ public class HookTests
                 postfix: new HarmonyMethod(typeof(HookTests), nameof(Postfix)));
             t.Host.Spawn(600);
             var objects = ZDOMan.instance.m_objectsByID.Values.Where(z => !Game.instance.PortalPrefabHash.Contains(z.m_prefab)).ToList();
-            var changed = objects[0].m_uid;
-            var dropped = objects[1].m_uid;
+            // The changed object lies far from the dropped one, so no rewritten chunk carries it.
+            var dropped = objects[0].m_uid;
+            var from = objects[0].m_position;
+            var changed = objects.OrderBy(z => Math.Abs(z.m_position.x - from.x) + Math.Abs(z.m_position.z - from.z)).Last().m_uid;
             ZDOMan.instance.GetZDO(changed).Set(Host.KeyLevel, 3);
+            var sharedChunk = true;
             s_postfix = () =>
             {
                 var ints = ZDOExtraData.s_saveInts[changed].Clone();
                 ints[Host.KeyLevel] = 77;
                 ZDOExtraData.s_saveInts[changed] = ints;
-                foreach (var chunk in ZDOMan.instance.m_saveData.m_objectsByChunk) chunk.Item2.RemoveAll(z => z.m_uid == dropped);
+                var chunks = ZDOMan.instance.m_saveData.m_objectsByChunk;
+                sharedChunk = chunks.Any(c => c.Item2.Any(z => z.m_uid == changed) && c.Item2.Any(z => z.m_uid == dropped));
+                foreach (var chunk in chunks) chunk.Item2.RemoveAll(z => z.m_uid == dropped);
             };
             t.Host.Autosave();
             t.Host.Wait();
             Assert.Null(s_postfix);
+            Assert.False(sharedChunk);
             var expected = TestHost.Objects();
             t.Restart();
 

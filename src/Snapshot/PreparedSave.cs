@@ -386,8 +386,7 @@ internal static class PreparedSave
         _publishedData = data;
 
         // This runs after the lists are built, so removed uids are neither listed nor kept in the
-        // replacements. PublishTables must come after Publish: a removal made later would move a
-        // replacement's counter and make that table read as moved in FoldBack.
+        // replacements.
         if (filter)
         {
             foreach (var uid in removes)
@@ -450,12 +449,12 @@ internal static class PreparedSave
 
         // Find, per table, which entries the save table holds differently from the replacement.
         _marks.Clear();
-        // Only tables whose installed save table was swapped, or whose replacement was written
-        // since PublishTables, are diffed. Diff compares that save table against the live table
-        // and marks the entry indexes where they disagree.
+        // Every table is diffed: Dictionary's counter does not move when a value is replaced or
+        // removed. Diff compares the save table against the live table and marks the entry
+        // indexes where they disagree.
         foreach (var t in Tables)
         {
-            if (t.SaveMoved) t.Diff(t.CurrentSave, _marks);
+            t.Diff(t.CurrentSave, _marks);
         }
 
         var entries = SnapshotState.Entries;
@@ -628,9 +627,6 @@ internal static class PreparedSave
         /// <summary>The live table's version recorded by <see cref="MarkLive"/>.</summary>
         private int _liveVersion;
 
-        /// <summary>The replacement's version recorded by <see cref="Publish"/>.</summary>
-        private int _publishedMineVersion;
-
         /// <summary>Empties the replacement, reallocating it only when it is too small or far too
         /// large for this snapshot.</summary>
         public void Reset(int expected)
@@ -669,14 +665,7 @@ internal static class PreparedSave
             // Lets Reset see how large Mine actually grew through Record and Refresh.
             if (Mine.Count > _capacity) _capacity = Mine.Count;
             _setSave(Mine);
-            // Read after installing, so any later write to Mine makes SaveMoved true.
-            _publishedMineVersion = ChangeCounter<Dictionary<ZDOID, TV>>.Of(Mine);
         }
-
-        /// <summary>Whether the installed save table was replaced or the replacement written since
-        /// <see cref="Publish"/>.</summary>
-        public bool SaveMoved =>
-            _save() != Mine || ChangeCounter<Dictionary<ZDOID, TV>>.Of(Mine) != _publishedMineVersion;
 
         /// <summary>The replacement.</summary>
         public object MineAsSave => Mine;
@@ -753,7 +742,6 @@ internal static class PreparedSave
         void MarkLive();
         bool LiveMoved { get; }
         void Publish();
-        bool SaveMoved { get; }
         void Diff(object save, HashSet<int> marks);
         object MineAsSave { get; }
         object CurrentSave { get; }
