@@ -105,6 +105,36 @@ public class HookTests
     }
 
     [Fact]
+    public void APrefixsDirectChangesToTheLiveTables_ReachTheFiles()
+    {
+        WithHook(() =>
+        {
+            using var t = new TestHost();
+            t.Host.Spawn(600);
+            var objects = ZDOMan.instance.m_objectsByID.Values.Where(z => !Game.instance.PortalPrefabHash.Contains(z.m_prefab)).ToList();
+            var renamed = objects[0].m_uid;
+            var cleared = objects[1].m_uid;
+            // Neither change bumps a revision or dirties a chunk.
+            s_hook = () =>
+            {
+                var strings = ZDOExtraData.s_strings[renamed].Clone();
+                strings[Host.KeyName] = "renamed by a hook";
+                ZDOExtraData.s_strings[renamed] = strings;
+                ZDOExtraData.s_strings.Remove(cleared);
+            };
+            t.Host.Autosave();
+            t.Host.Wait();
+            Assert.Null(s_hook);
+            var expected = TestHost.Objects();
+            t.Restart();
+
+            Assert.Equal("renamed by a hook", ZDOExtraData.s_strings[renamed][Host.KeyName]);
+            Assert.False(ZDOExtraData.s_strings.ContainsKey(cleared));
+            TestHost.AssertSameWorld(expected, TestHost.Objects());
+        });
+    }
+
+    [Fact]
     public void AHookThatThrowsStopsTheSave_APrefixThatSkipsHandsItToTheGame_AndSoDoesAMovedPartition()
     {
         WithHook(() =>

@@ -2,7 +2,7 @@
  * Builds a save snapshot out of pooled copies of the game's ZDO objects and hands it to the game's
  * own save serialisation. Begin must be enumerated to the end to size the pool and empty the eight
  * replacement tables. Fill, Refresh and Record then load clones and table entries, ListChunk
- * composes every slot, MarkLive records live table counters, and Publish followed by PublishTables
+ * composes every slot, and Publish followed by PublishTables
  * installs the SaveData and tables. After the game's save routine has run, FoldBack checks what
  * was installed and repairs entry bytes and chunk payloads held in SnapshotState. Trim and Release
  * bound the memory kept between snapshots.
@@ -202,24 +202,16 @@ internal static class PreparedSave
         foreach (var t in Tables) t.Sync(live.m_uid);
     }
 
-    /// <summary>Records each live table's version at the end of the build, so any later writer
-    /// shows up as a moved table.</summary>
-    public static void MarkLive()
-    {
-        foreach (var t in Tables) t.MarkLive();
-    }
-
-    /// <summary>Marks every entry whose live table value differs from the replacement, checking
-    /// only the tables written since <see cref="MarkLive"/>.</summary>
+    /// <summary>Marks every entry whose live table value differs from the replacement.</summary>
     public static HashSet<int> CollectLiveChanges()
     {
         _marks.Clear();
         foreach (var t in Tables)
         {
             // Diff is handed the replacement itself, so each mark is an entry index whose live
-            // value no longer matches what was recorded. Tables whose live counter has not moved
-            // since MarkLive are skipped entirely.
-            if (t.LiveMoved) t.Diff(t.MineAsSave, _marks);
+            // value no longer matches what was recorded. Every table is diffed: Dictionary's
+            // counter does not move when a value is replaced or removed.
+            t.Diff(t.MineAsSave, _marks);
         }
         return _marks;
     }
@@ -624,9 +616,6 @@ internal static class PreparedSave
         /// </summary>
         private int _capacity;
 
-        /// <summary>The live table's version recorded by <see cref="MarkLive"/>.</summary>
-        private int _liveVersion;
-
         /// <summary>Empties the replacement, reallocating it only when it is too small or far too
         /// large for this snapshot.</summary>
         public void Reset(int expected)
@@ -650,14 +639,6 @@ internal static class PreparedSave
         }
 
         public void Remove(ZDOID uid) => Mine.Remove(uid);
-
-        /// <summary>
-        /// MarkLive and LiveMoved read the same counter. Without a counter field, LiveMoved is
-        /// always true and CollectLiveChanges diffs every table.
-        /// </summary>
-        public void MarkLive() => _liveVersion = ChangeCounter<Dictionary<ZDOID, TV>>.Of(_live());
-
-        public bool LiveMoved => ChangeCounter<Dictionary<ZDOID, TV>>.Of(_live()) != _liveVersion;
 
         /// <summary>Installs the replacement as the table vanilla serialises.</summary>
         public void Publish()
@@ -739,8 +720,6 @@ internal static class PreparedSave
         void Reset(int expected);
         void Sync(ZDOID uid);
         void Remove(ZDOID uid);
-        void MarkLive();
-        bool LiveMoved { get; }
         void Publish();
         void Diff(object save, HashSet<int> marks);
         object MineAsSave { get; }

@@ -672,8 +672,6 @@ namespace AsyncSave.Snapshot
             // The hooks see the idle save state while they run.
             zdoMan.m_currentSaveState = ZDOMan.SaveState.None;
 
-            PreparedSave.MarkLive();
-
             Exception hookFailure = null;
             // Raised only for this call and always lowered again in the finally block.
             ZdoPrepareSavePatch.Active = true;
