@@ -70,7 +70,9 @@ public class HookTests
             // The changed object lies far from the dropped one, so no rewritten chunk carries it.
             var dropped = objects[0].m_uid;
             var from = objects[0].m_position;
-            var changed = objects.OrderBy(z => Math.Abs(z.m_position.x - from.x) + Math.Abs(z.m_position.z - from.z)).Last().m_uid;
+            var farthest = objects.OrderBy(z => Math.Abs(z.m_position.x - from.x) + Math.Abs(z.m_position.z - from.z)).Reverse().ToList();
+            var changed = farthest[0].m_uid;
+            var relabeled = farthest[1].m_uid;
             ZDOMan.instance.GetZDO(changed).Set(Host.KeyLevel, 3);
             var sharedChunk = true;
             s_postfix = () =>
@@ -78,8 +80,14 @@ public class HookTests
                 var ints = ZDOExtraData.s_saveInts[changed].Clone();
                 ints[Host.KeyLevel] = 77;
                 ZDOExtraData.s_saveInts[changed] = ints;
+                // A live entry changed with no revision bump, then a copy of the live table
+                // installed as the save table: it matches live and differs from the replacement.
+                var strings = ZDOExtraData.s_strings[relabeled].Clone();
+                strings[Host.KeyName] = "relabeled by a hook";
+                ZDOExtraData.s_strings[relabeled] = strings;
+                ZDOExtraData.s_saveStrings = new Dictionary<ZDOID, BinarySearchDictionary<int, string>>(ZDOExtraData.s_strings);
                 var chunks = ZDOMan.instance.m_saveData.m_objectsByChunk;
-                sharedChunk = chunks.Any(c => c.Item2.Any(z => z.m_uid == changed) && c.Item2.Any(z => z.m_uid == dropped));
+                sharedChunk = chunks.Any(c => c.Item2.Any(z => z.m_uid == changed || z.m_uid == relabeled) && c.Item2.Any(z => z.m_uid == dropped));
                 foreach (var chunk in chunks) chunk.Item2.RemoveAll(z => z.m_uid == dropped);
             };
             t.Host.Autosave();
@@ -92,6 +100,7 @@ public class HookTests
             var loaded = TestHost.Objects();
             Assert.False(loaded.ContainsKey(dropped));
             Assert.Equal(77, ZDOExtraData.s_ints[changed][Host.KeyLevel]);
+            Assert.Equal("relabeled by a hook", ZDOExtraData.s_strings[relabeled][Host.KeyName]);
             expected.Remove(dropped);
             expected.Remove(changed);
             loaded.Remove(changed);

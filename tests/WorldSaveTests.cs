@@ -75,6 +75,7 @@ public class WorldSaveTests
     public void ManualSave_IsAsyncByDefault_AndVanillaAndJoinedWhenAsyncManualSavesIsOff()
     {
         using var t = new TestHost();
+        Settings.Logging.Value = LogLevel.Detailed;
         t.Host.Spawn(500);
         t.Host.Save();
         Assert.True(SnapshotState.InProgress);
@@ -144,6 +145,19 @@ public class WorldSaveTests
             t.Host.Autosave();
             t.Host.Wait();
             Assert.Contains("no backup written;", t.Log);
+
+            // A write that throws is reported, not passed over as a save that went through.
+            var map = Path.Combine(t.WorldFolder, ChunkSaveMapping.MappingFile);
+            File.Delete(map);
+            Directory.CreateDirectory(map);
+            t.Host.Edit(5);
+            t.Host.Autosave();
+            while (ZNet.instance.m_saveThread.IsAlive) t.Host.Frame();
+            Directory.Delete(map);
+            // The thrown write never reached the line that ends the save; ended here so the host
+            // can close.
+            ZDOMan.instance.m_endSave = new object();
+            Assert.Contains("[Error  :Unity] UnauthorizedAccessException", t.Log);
         }
         finally
         {
@@ -198,7 +212,7 @@ public class WorldSaveTests
         {
             var selected = new List<ZoneSystem.ChunkIndex>();
             // Coarsening: cells (2,2) and (3,3) fold into one size-1 chunk; the size-2 cell above
-            // them is in the first row and column and does not take over.
+            // them does not take over, since its other three size-1 cells hold nothing.
             var zdoMan = new ZDOMan(1);
             zdoMan.CreateNewZDO(CellCenter(2, 2), 1);
             zdoMan.CreateNewZDO(CellCenter(3, 3), 1);
@@ -206,12 +220,12 @@ public class WorldSaveTests
             Assert.Equal(new[] { Chunk(2, 2, 1) }, selected);
             Assert.Equal((1, 2), (files, count));
 
-            // The first row and column never coarsen.
+            // The first row and column coarsen like any other.
             zdoMan = new ZDOMan(1);
             zdoMan.CreateNewZDO(CellCenter(0, 5), 1);
             zdoMan.CreateNewZDO(CellCenter(5, 0), 1);
             ChunkPartition.Compute(zdoMan, selected, out files, out _);
-            Assert.Equal(new[] { Chunk(5, 0, 0), Chunk(0, 5, 0) }, selected);
+            Assert.Equal(new[] { Chunk(4, 0, 1), Chunk(0, 4, 1) }, selected);
 
             // A mapping that holds a finer chunk blocks the takeover.
             zdoMan = new ZDOMan(1);

@@ -119,7 +119,7 @@ namespace AsyncSave.Patches
             // In Simple mode, log only when the main thread actually froze. Includes the async
             // path: SaveWorld should just start a coroutine and return, and anything over the
             // threshold means real work ran on this thread.
-            var freeze = __state.WasSync || ms >= MainThreadLogThresholdMs;
+            var freeze = __state.Sync || ms >= MainThreadLogThresholdMs;
             if (level == LogLevel.Simple && !freeze) { return; }
 
             if (__state.RunToCompletion)

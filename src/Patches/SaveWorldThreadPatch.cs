@@ -13,7 +13,7 @@ namespace AsyncSave.Patches
     ///
     /// Prefix: wait for the snapshot; if there is none to write, skip the vanilla body.
     ///         Otherwise take the save gate and reset the write statistics.
-    /// Finalizer: release the gate and log the write.
+    /// Finalizer: release the gate, log the write and rethrow what the write threw.
     /// </summary>
     [HarmonyPatch(typeof(ZNet), nameof(ZNet.SaveWorldThread))]
     internal static class SaveWorldThreadPatch
@@ -51,14 +51,15 @@ namespace AsyncSave.Patches
             return true;
         }
 
-        private static System.Exception Finalizer(WriteTiming __state)
+        private static System.Exception Finalizer(System.Exception __exception, WriteTiming __state)
         {
-            // Runs on every exit; nothing to release when the gate was never taken.
-            if (!__state.GateHeld) { return null; }
+            // Runs on every exit and hands on what was thrown; nothing to release when the gate
+            // was never taken.
+            if (!__state.GateHeld) { return __exception; }
 
             Monitor.Exit(SaveIo.Gate);
             LogWrite(__state);
-            return null;
+            return __exception;
         }
 
         private static void LogWrite(WriteTiming state)

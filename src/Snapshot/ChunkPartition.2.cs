@@ -66,7 +66,7 @@ namespace AsyncSave.Snapshot
         /// <summary>
         /// One step of the merge: each 2x2 group of fine chunks becomes one coarse chunk, unless
         /// the saved mapping already holds ZDOs for those chunks at the finer level, the group
-        /// lies on the first row or column, is empty, or reaches MaxZdosPerBiggerChunk.
+        /// is empty, or reaches MaxZdosPerBiggerChunk.
         /// </summary>
         private static void Coarsen(ZDOMan zdoMan, uint size, byte chunkSize,
             int[] fine, int[] coarse)
@@ -105,8 +105,7 @@ namespace AsyncSave.Snapshot
                     {
                         int total = fine[row + xj] + fine[row + 1 + xj]
                                   + fine[row + size + xj] + fine[row + size + 1 + xj];
-                        if ((yj != 0) && (xj != 0)
-                            && total > 0 && total < MaxZdosPerBiggerChunk)
+                        if (total > 0 && total < MaxZdosPerBiggerChunk)
                         {
                             coarse[k] = total;
                             fine[row + xj] = 0;

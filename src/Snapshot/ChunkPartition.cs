@@ -257,7 +257,7 @@ namespace AsyncSave.Snapshot
                         // A takeover moves the total up a level and zeroes the four fine cells.
                         // Any other outcome leaves a negative Blocked value, which NonEmpty,
                         // Select and Find never treat as a file.
-                        if (y != 0 && x != 0 && total > 0 && total < MaxZdosPerBiggerChunk)
+                        if (total > 0 && total < MaxZdosPerBiggerChunk)
                         {
                             coarse[j] = total;
                             fine[i + y] = 0;

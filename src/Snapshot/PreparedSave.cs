@@ -442,7 +442,8 @@ internal static class PreparedSave
         // Find, per table, which entries the save table holds differently from the replacement.
         _marks.Clear();
         // Every table is diffed: Dictionary's counter does not move when a value is replaced or
-        // removed. Diff compares the save table against the live table and marks the entry
+        // removed. Diff compares a save table another mod installed against the replacement, and
+        // the replacement, which hooks edit in place, against the live table, and marks the entry
         // indexes where they disagree.
         foreach (var t in Tables)
         {
@@ -654,7 +655,8 @@ internal static class PreparedSave
         /// <summary>The table vanilla currently serialises.</summary>
         public object CurrentSave => _save();
 
-        /// <summary>Records each entry the given table holds differently from the live table.</summary>
+        /// <summary>Records each entry the given table holds differently from the replacement, or
+        /// from the live table when it is the replacement itself.</summary>
         public void Diff(object saveObj, HashSet<int> marks)
         {
             // Any other type marks nothing. Values are compared by reference, and a key missing on
@@ -663,7 +665,7 @@ internal static class PreparedSave
             // every snapshot entry. E.g. 200 live entries against 10000 entries takes the first
             // branch.
             if (saveObj is not Dictionary<ZDOID, TV> save) return;
-            var live = _live();
+            var live = save == Mine ? _live() : Mine;
             var visited = SnapshotState.Visited;
             var removes = SnapshotState.PendingRemoves;
             var n = SnapshotState.EntryCount;

@@ -100,7 +100,12 @@ public class ZNet : MonoBehaviour
         RandEventSystem.instance.PrepareSave();
         PersistentEventSystem.instance.PrepareSave();
         m_saveThreadStartTime = Time.realtimeSinceStartup;
-        m_saveThread = new Thread(SaveWorldThread) { Name = "SaveWorld" };
+        // Unity logs an exception that ends a thread, and the game goes on.
+        m_saveThread = new Thread(() =>
+        {
+            try { SaveWorldThread(); }
+            catch (Exception e) { Console.WriteLine($"[Error  :Unity] {e.GetType().Name}: {e.Message}"); }
+        }) { Name = "SaveWorld" };
         m_saveThread.Start();
         if (sync)
         {
