@@ -70,7 +70,7 @@ public class HookTests
             // The changed object lies far from the dropped one, so no rewritten chunk carries it.
             var dropped = objects[0].m_uid;
             var from = objects[0].m_position;
-            var farthest = objects.OrderBy(z => Math.Abs(z.m_position.x - from.x) + Math.Abs(z.m_position.z - from.z)).Reverse().ToList();
+            var farthest = objects.OrderByDescending(z => Math.Abs(z.m_position.x - from.x) + Math.Abs(z.m_position.z - from.z)).ToList();
             var changed = farthest[0].m_uid;
             var relabeled = farthest[1].m_uid;
             ZDOMan.instance.GetZDO(changed).Set(Host.KeyLevel, 3);

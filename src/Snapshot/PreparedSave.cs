@@ -665,6 +665,7 @@ internal static class PreparedSave
             // every snapshot entry. E.g. 200 live entries against 10000 entries takes the first
             // branch.
             if (saveObj is not Dictionary<ZDOID, TV> save) return;
+            // Named live below, it is the replacement when another mod installed its own table.
             var live = save == Mine ? _live() : Mine;
             var visited = SnapshotState.Visited;
             var removes = SnapshotState.PendingRemoves;
