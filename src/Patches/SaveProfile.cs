@@ -217,24 +217,23 @@ namespace AsyncSave.Patches
         internal static byte[] BuildPackage(PlayerProfile profile)
         {
             ZPackage zpkg = new ZPackage();
-            zpkg.Write(47);                     // version
-            zpkg.Write(205);
-            zpkg.Write(10);
+            zpkg.Write(ProfileFormat.ProfileVersion);
+            zpkg.Write(ProfileFormat.PlayerStatCount);
+            zpkg.Write(ProfileFormat.DifficultySlots);
 
             PlayerProfile.PlayerStats[] playerStats = profile.m_playerStats;
-            for (int i = 0; i < 10; ++i)
+            for (int i = 0; i < ProfileFormat.DifficultySlots; ++i)
             {
                 PlayerProfile.PlayerStats stats = playerStats[i];
-                for (int j = 0; j < 205; ++j)
+                for (int j = 0; j < ProfileFormat.PlayerStatCount; ++j)
                     zpkg.Write(stats.m_stats[(PlayerStatType)j]);
 
                 WriteStringFloatMap(zpkg, stats.m_knownWorlds);
                 WriteStringFloatMap(zpkg, stats.m_knownWorldKeys);
                 WriteStringFloatMap(zpkg, stats.m_knownCommands);
 
-                int enemyCount = 5;
-                zpkg.Write(enemyCount);
-                for (int j = 0; j < enemyCount; ++j)
+                zpkg.Write(ProfileFormat.EnemyStatArrays);
+                for (int j = 0; j < ProfileFormat.EnemyStatArrays; ++j)
                     WriteStringFloatMap(zpkg, stats.m_enemyStats[j]);
 
                 WriteStringFloatMap(zpkg, stats.m_itemPickupStats);

@@ -24,7 +24,7 @@ namespace AsyncSave.Patches
         /// Patches whose owner equals this id count as this mod's own; every other owner counts as
         /// foreign.
         /// </summary>
-        private const string OwnHarmonyId = "BralaDex.AsyncSave";
+        private const string OwnHarmonyId = AsyncSavePlugin.PluginGUID;
 
         // When set, both PrepareSave methods run AsyncSave's bodies instead of vanilla's.
         internal static bool Active;

@@ -53,7 +53,7 @@ namespace AsyncSave.Snapshot
             totalChunkFiles = NonEmpty(count0) + NonEmpty(count1)
                             + NonEmpty(count2) + NonEmpty(count3);
 
-            HashSet<ChunkIndex> dirty = zdoMan.m_dirtyChunks[0];
+            HashSet<ChunkIndex> dirty = zdoMan.m_dirtyChunks[(int)ZDOMan.SaveState.None];
             ChunkSaveMapping mapping = zdoMan.m_chunkSaveMapping;
             long zdos = 0;
             zdos += Select(64, 0, count0, dirty, mapping, selected);

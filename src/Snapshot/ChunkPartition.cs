@@ -56,8 +56,8 @@ namespace AsyncSave.Snapshot
             // produce no file; a level-0 block folded into level 1 counts once, at level 1.
             totalChunkFiles = NonEmpty(counts0) + NonEmpty(counts1) + NonEmpty(counts2) + NonEmpty(counts3);
 
-            // Only the set at index 0 of m_dirtyChunks is consulted.
-            var dirty = zdoMan.m_dirtyChunks[0];
+            // Only the None set of m_dirtyChunks is consulted.
+            var dirty = zdoMan.m_dirtyChunks[(int)ZDOMan.SaveState.None];
             var mapping = zdoMan.m_chunkSaveMapping;
 
             long count = 0;

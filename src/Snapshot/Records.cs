@@ -55,7 +55,7 @@ namespace AsyncSave.Snapshot
             // Rounds up to a power of two, at least 16, because probing wraps with a mask: 1000
             // becomes 1024.
             int cap = 16;
-            while (cap < capacity && cap < 1 << 30) cap <<= 1;
+            while (cap < capacity && cap < MaxSlots) cap <<= 1;
             Allocate(cap);
         }
 
@@ -74,7 +74,7 @@ namespace AsyncSave.Snapshot
             long want = (long)expected * 4 / 3 + 1024;   // load factor 0.75
             if (want <= _mask + 1) return;
             long cap = _mask + 1;
-            while (cap < want && cap < 1 << 30) cap <<= 1;
+            while (cap < want && cap < MaxSlots) cap <<= 1;
             Allocate((int)cap);
         }
 
@@ -136,7 +136,7 @@ namespace AsyncSave.Snapshot
         private void Grow()
         {
             int oldCap = _mask + 1;
-            if (oldCap >= 1 << 30) return;
+            if (oldCap >= MaxSlots) return;
             var oldSegs = _segs;
             uint stamp = _stamp;
             Allocate(oldCap << 1);
