@@ -253,8 +253,7 @@ namespace AsyncSave.Patches
                     if (!CanRun()) return true;
 
                     // When disk space is short, vanilla's own "out of disk" handling takes the quit.
-                    bool diskFull;
-                    if (!ZNet.instance.EnoughDiskSpaceAvailable(out diskFull, false, null))
+                    if (!ZNet.instance.EnoughDiskSpaceAvailable(out _, false, null))
                         return true;
 
                     Hold(Held.Quit);

@@ -81,7 +81,7 @@ namespace AsyncSave.Patches
 
             var where = DescribeSource(ZNet.m_world);
 
-            if ((level >= LogLevel.Detailed))
+            if (level >= LogLevel.Detailed)
             {
                 Log.Info($"AsyncSave world write: {body:0} ms - {how}, to {where} " +
                           $"(vanilla backup check {backup:0} ms, {(backed ? "backup written" : "no backup written")}; " +

@@ -286,12 +286,10 @@ namespace AsyncSave.Snapshot
             {
                 if (counts[j] <= 0) continue;
 
-                int i = j % size;
-                uint k = (uint)(j / size);
-                int x = i * width;
-                uint y = k * (uint)width;
+                uint x = (uint)(j % size * width);
+                uint y = (uint)(j / size * width);
 
-                var index = ZoneSystem.ChunkIndexFromXY((uint)x, y, chunkSize);
+                var index = ZoneSystem.ChunkIndexFromXY(x, y, chunkSize);
                 // A chunk file is written when it is dirty or when its save index
                 // is missing from the mapping.
                 if (!dirty.Contains(index) && mapping != null && mapping.Chunks.ContainsKey(index)) continue;

@@ -189,7 +189,7 @@ internal struct SliceBudget
     }
 
     /// <summary>Longest slice so far, in milliseconds.</summary>
-    public float WorstBlockMs => _worstTicks / (float)_ticksPerMs;
+    public float WorstBlockMs => _worstTicks / _ticksPerMs;
     public int Blocks => _blocks;
     public float BaseFrameMs => _baseFrameEmaMs < 0f ? 0f : _baseFrameEmaMs;
     public float TargetFrameMs => _targetFrameMs;

@@ -951,12 +951,11 @@ namespace AsyncSave.Snapshot
             // When the table is full, GrowEntries returns a larger array, and the ref hands it
             // back to the caller's local.
             if (index == entries.Length) entries = SnapshotState.GrowEntries(index);
-            var list = entries;
-            list[index].Uid = live.m_uid;
-            list[index].Block = block;
-            list[index].Offset = offset;
-            list[index].Length = length;
-            list[index].DataRevision = live.DataRevision;
+            entries[index].Uid = live.m_uid;
+            entries[index].Block = block;
+            entries[index].Offset = offset;
+            entries[index].Length = length;
+            entries[index].DataRevision = live.DataRevision;
             if (PreparedSave.Enabled)
             {
                 // Baseline the hooks' changes are later compared against.

@@ -45,9 +45,9 @@ namespace AsyncSave.Snapshot
             ZonePrepareSavePatch.StandIn = true;
             try
             {
-                @zs.PrepareSave();
+                zs.PrepareSave();
                 // Falls back to the live key list when PrepareSave left no clone.
-                var serial = (zs.m_tempGlobalKeysSaveClone ?? zs.m_globalKeys);
+                var serial = zs.m_tempGlobalKeysSaveClone ?? zs.m_globalKeys;
                 Grow(ref GlobalKeys, serial.Count);
                 serial.CopyTo(GlobalKeys, 0);
                 GlobalKeyCount = serial.Count;
