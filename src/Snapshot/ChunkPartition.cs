@@ -77,13 +77,13 @@ namespace AsyncSave.Snapshot
         /// </summary>
         private static void Partition(ZDOMan zdoMan, int[] count0, int[] count1, int[] count2, int[] count3)
         {
-            var byMap = zdoMan.m_objectsBySector;
+            var bySector = zdoMan.m_objectsBySector;
             System.Array.Clear(count0, 0, count0.Length);
             System.Array.Clear(count1, 0, count1.Length);
             System.Array.Clear(count2, 0, count2.Length);
             System.Array.Clear(count3, 0, count3.Length);
 
-            int c00 = 0;
+            int cell = 0;
             for (uint y = 0; y < 512u; y += 8)
             {
                 for (uint x = 0; x < 512u; x += 8)
@@ -94,13 +94,13 @@ namespace AsyncSave.Snapshot
                         for (uint sx = 0; sx < 8; sx++)
                         {
                             var sector = IndicesToIndex(x + sx, y + sy);
-                            var list = byMap[(int)sector.Sector];
+                            var list = bySector[(int)sector.Sector];
                             if (list != null) count += list.Count;
                         }
                     }
 
-                    count0[c00] = count;
-                    c00++;
+                    count0[cell] = count;
+                    cell++;
                 }
             }
 
@@ -307,9 +307,9 @@ namespace AsyncSave.Snapshot
         /// </summary>
         private static int NonEmpty(int[] counts)
         {
-            int non_zero_count = 0;
-            for (int j = 0; j < counts.Length; j++) if (counts[j] > 0) non_zero_count++;
-            return non_zero_count;
+            int count = 0;
+            for (int j = 0; j < counts.Length; j++) if (counts[j] > 0) count++;
+            return count;
         }
 
         /// <summary>Zone rectangle (x0, y0, span) covered by the given chunk index.</summary>

@@ -538,7 +538,7 @@ namespace AsyncSave.Snapshot
 
             // Other mods' ZDOMan.PrepareSave hooks run last, against the finished snapshot. A hook that throws
             // stops this save.
-            long hooksBeginTicks = totalStopwatch.ElapsedMilliseconds;
+            long hooksBeginMs = totalStopwatch.ElapsedMilliseconds;
             int hookReserialized = 0;
             int hookOverridden = 0;
             if (PreparedSave.Enabled)
@@ -558,12 +558,12 @@ namespace AsyncSave.Snapshot
                 // The body drained what was left; anything still in the set was deliberately held back.
                 remainingAdds = 0;
             }
-            long hooksMs = totalStopwatch.ElapsedMilliseconds - hooksBeginTicks;
+            long hooksMs = totalStopwatch.ElapsedMilliseconds - hooksBeginMs;
 
-            long zoneBeginTicks = totalStopwatch.ElapsedMilliseconds;
+            long zoneBeginMs = totalStopwatch.ElapsedMilliseconds;
             // Timed separately and reported as zoneCapture.
             ZoneSnapshot.Capture(ZoneSystem.instance);
-            long zoneMs = totalStopwatch.ElapsedMilliseconds - zoneBeginTicks;
+            long zoneMs = totalStopwatch.ElapsedMilliseconds - zoneBeginMs;
 
             RandEventSystem.instance.PrepareSave();
             PersistentEventSystem.instance.PrepareSave();
@@ -1169,7 +1169,7 @@ namespace AsyncSave.Snapshot
         // change, strings do not resize); otherwise appends.
         private static void RewriteEntry(ZDO live, SnapshotBuffer buffer, ref SnapshotEntry e, int index)
         {
-            int prior = buffer.Block;
+            int priorBlock = buffer.Block;
             int priorPosition = buffer.Position;
             // The buffer is moved to the entry's record, and the write is limited to its old
             // length.
@@ -1179,7 +1179,7 @@ namespace AsyncSave.Snapshot
             int length = ZdoSerializer.Write(live, buffer, out block, out offset, e.Length);
 
             // Restore the append cursor before a width change appends the record anew.
-            buffer.Seek(prior, priorPosition);
+            buffer.Seek(priorBlock, priorPosition);
             // A negative length means the record no longer fits its old width. Example: a 40-byte
             // record that now needs 44 is written afresh at the restored end of the buffer, and
             // the entry points there.

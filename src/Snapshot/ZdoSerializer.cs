@@ -280,14 +280,14 @@ namespace AsyncSave.Snapshot
                 // with the high bit marking more to come, then the bytes: 200 bytes gives the
                 // prefix 0xC8 0x01.
                 int byteCount = Encoding.UTF8.GetByteCount(src, length);
-                uint num2 = (uint)byteCount;
-                while (num2 >= 128)
+                uint remaining = (uint)byteCount;
+                while (remaining >= 128)
                 {
-                    *p++ = (byte)(num2 | 128u);
-                    num2 >>= 7;
+                    *p++ = (byte)(remaining | 128u);
+                    remaining >>= 7;
                 }
 
-                *p++ = (byte)num2;
+                *p++ = (byte)remaining;
                 p += Encoding.UTF8.GetBytes(src, length, p, byteCount);
                 return p;
             }

@@ -47,11 +47,11 @@ namespace AsyncSave.Snapshot
             {
                 zs.PrepareSave();
                 // Falls back to the live key list when PrepareSave left no clone.
-                var serial = zs.m_tempGlobalKeysSaveClone ?? zs.m_globalKeys;
-                Grow(ref GlobalKeys, serial.Count);
-                serial.CopyTo(GlobalKeys, 0);
-                GlobalKeyCount = serial.Count;
-                Grow(ref FilteredKeys, serial.Count);
+                var keys = zs.m_tempGlobalKeysSaveClone ?? zs.m_globalKeys;
+                Grow(ref GlobalKeys, keys.Count);
+                keys.CopyTo(GlobalKeys, 0);
+                GlobalKeyCount = keys.Count;
+                Grow(ref FilteredKeys, keys.Count);
             }
             finally
             {
