@@ -71,7 +71,7 @@ namespace AsyncSave.Snapshot
         /// </summary>
         private static long _hookOwnTicks;
 
-        // A RunToCompletion failure, escaped from the snapshot's own pass by a ZdoPrepareSave hook; rethrown by
+        // A RunToCompletion failure, escaped from the snapshot's own pass by a ZDOMan.PrepareSave hook; rethrown by
         // the blocking exit.
         private static Exception _finalSaveFailure;
 

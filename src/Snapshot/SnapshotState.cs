@@ -72,20 +72,20 @@ namespace AsyncSave.Snapshot
         private static long[] _orderKeys = new long[64];
 
         // The producer publishes this reference before its coroutine is ever resumed, and
-        // SaveAndBackup.Save() checks it first thing. On the very first save nothing has been
-        // published yet, so it must already be a finished task - otherwise Save() would wait
-        // forever for a worker that never runs.
+        // SaveWorldThreadPatch's Prefix waits on it first thing. On the very first save nothing
+        // has been published yet, so it must already be a finished task - otherwise the save
+        // thread would wait forever for a snapshot that never runs.
         public static TaskCompletionSource<bool> Task = CompletedSource();
 
-        // True for the whole span a snapshot exists from IngestBatch (which clones the
-        // dictionaries and starts serializing) to SerializeAndCommit. It is the only thing
-        // keeping ZNet.Save(false) out of PrepareSave() on the main thread while the clones
-        // are written to from a worker. Reset by EVERY exit path of ZNet.Save, not just the
-        // happy one - see ZNetPatches for why that matters.
+        // True for the whole span a snapshot exists, from SnapshotCoroutine.Start (which starts
+        // serializing) to the end of its Run. It is the only thing keeping ZNet.Save(false) out
+        // of PrepareSave() on the main thread while the snapshot is filled over frames. Reset by
+        // EVERY exit path of ZNet.Save, not just the happy one - see ZNetPatches for why that
+        // matters.
         public static volatile bool InProgress;
 
-        // True only after SerializeAndCommit has assigned everything ReplaceSaveClone reads.
-        // The flag-off path never reaches SerializeAndCommit, so the observer batches that
+        // True only after Run has assigned everything SaveChunksPatch writes.
+        // The flag-off path never reaches the end of Run, so the pending sets that
         // accumulate during those frames are simply discarded by ResetForNewSnapshot(); they
         // must not be replayed against the old world state.
         public static volatile bool ReadyForWrite;
@@ -139,10 +139,9 @@ namespace AsyncSave.Snapshot
             DirtyScratch.Clear();
         }
 
-        // Returns the memory snapshots hold - including whatever PrepareSave left on the world
-        // (see the comment at the call site in SaveAndBackup) - so that idling after the last
-        // save costs a few hundred KB instead of the high-water mark of every ZDO backup the
-        // session has ever taken.
+        // Returns the memory snapshots hold - including whatever PrepareSave left on the world -
+        // so that idling after the last save costs a few hundred KB instead of the high-water
+        // mark of every ZDO backup the session has ever taken.
         public static void ReleasePools()
         {
             // Entries and ChunkRanges are replaced with fresh seed-sized arrays so the large ones
@@ -255,9 +254,9 @@ namespace AsyncSave.Snapshot
         {
             ChunkRanges[slot].Count = EntryCount - ChunkRanges[slot].Start;
 
-            // Listing needs the finished range for the world.db seed (possibly an override),
-            // so it is drained here instead of at the top of the seed thread. Enabled is
-            // false during the observer backlog, so the initial write is unaffected.
+            // ListChunk needs the finished range, so the chunk's clone list is composed here, as
+            // the chunk closes. Enabled is false unless another mod hooks PrepareSave, so a save
+            // without such hooks is unaffected.
             if (PreparedSave.Enabled) PreparedSave.ListChunk(slot);
         }
 
