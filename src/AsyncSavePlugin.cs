@@ -100,7 +100,7 @@ namespace AsyncSave
         /// Appends the label when the target did not resolve (null) or has no postfix whose owner
         /// is PluginGUID; postfixes from other Harmony owners do not count.
         /// </summary>
-        private static void NoteIfUnhooked(System.Reflection.MethodBase target, string label,
+        private static void NoteIfUnhooked(MethodBase target, string label,
             ref string missing)
         {
             bool ourPatch = false;

@@ -300,10 +300,10 @@ namespace AsyncSave.Patches
             return zpkg.GetArray();
         }
 
-        private static void WriteStringFloatMap(ZPackage pkg, System.Collections.Generic.Dictionary<string, float> map)
+        private static void WriteStringFloatMap(ZPackage pkg, Dictionary<string, float> map)
         {
             pkg.Write(map.Count);
-            foreach (System.Collections.Generic.KeyValuePair<string, float> pair in map)
+            foreach (KeyValuePair<string, float> pair in map)
             {
                 pkg.Write(pair.Key);
                 pkg.Write(pair.Value);

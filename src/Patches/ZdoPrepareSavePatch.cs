@@ -134,7 +134,7 @@ namespace AsyncSave.Patches
         /// the new prelude, so a branch that targets that instruction never runs the prelude.</summary>
         public static IEnumerable<CodeInstruction> Prepend(
             IEnumerable<CodeInstruction> instructions, ILGenerator il,
-            System.Reflection.FieldInfo flag, MethodInfo body, bool passThis)
+            FieldInfo flag, MethodInfo body, bool passThis)
         {
             // Copied into a list so the prelude can be inserted; the vanilla body needs at least
             // one instruction for code[0].
