@@ -58,7 +58,7 @@ namespace AsyncSave.Patches
             _zdoManPatched = true;
             return BodySwitch.Prepend(instructions, il,
                 AccessTools.Field(typeof(ZdoPrepareSavePatch), nameof(Active)),
-                AccessTools.Method(typeof(SnapshotCoroutine), "PrepareSaveBody"), passThis: true);
+                AccessTools.Method(typeof(SnapshotCoroutine), nameof(SnapshotCoroutine.PrepareSaveBody)), passThis: true);
         }
 
         [HarmonyTranspiler]
@@ -69,7 +69,7 @@ namespace AsyncSave.Patches
             _extraDataPatched = true;
             return BodySwitch.Prepend(instructions, il,
                 AccessTools.Field(typeof(ZdoPrepareSavePatch), nameof(Active)),
-                AccessTools.Method(typeof(PreparedSave), "PublishTables"), passThis: false);
+                AccessTools.Method(typeof(PreparedSave), nameof(PreparedSave.PublishTables)), passThis: false);
         }
 
         /// <summary>True when another mod hooks either PrepareSave with a prefix, postfix or
